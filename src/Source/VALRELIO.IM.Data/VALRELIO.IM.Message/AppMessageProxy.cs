@@ -911,7 +911,7 @@ namespace VALRELIO.IM.Message
 
             List<string> codeList = new List<string>();
             long lPlatId = 0;
-            foreach (var userInfo in recvList.Arr)
+            foreach (IM_UserUUID userInfo in recvList.Arr)
             {
                 lPlatId = userInfo.nPlatID;
                 codeList.Add(userInfo.strUserCode ?? string.Empty);

@@ -2,7 +2,7 @@ using System;
 using System.Data.Common;
 using System.Data.OleDb;
 using VALRELIO.Services;
-using VALRELIO.Services.GSqlWraperLite;
+using VALRELIO.Services.GSqlWraper;
 
 
 namespace VALRELIO.IM.Message

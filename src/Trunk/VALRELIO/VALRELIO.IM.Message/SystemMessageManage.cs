@@ -1,6 +1,6 @@
 using System.Data.Common;
 using VALRELIO.Services;
-using VALRELIO.Services.GSqlWraperLite;
+using VALRELIO.Services.GSqlWraper;
 
 namespace VALRELIO.IM.Message
 {
