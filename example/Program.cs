@@ -3,6 +3,7 @@ using System.IO;
 using Microsoft.Data.Sqlite;
 using VALRELIO.IM.Message;
 using VALRELIO.Services.GSqlWraper;
+using VALRELIO.Stubs;
 
 // 调用方的准备：新建SQLite库并建表，加入几个组织用户
 string strDbFile = Path.Combine(AppContext.BaseDirectory, "example.db");
@@ -39,6 +40,18 @@ using (SqliteConnection conn = new SqliteConnection(LiteDB.ConnectionString))
     conn.Open();
     PrintRows(conn, "SELECT F_RECID,F_SENDUSR,F_ONLINE,F_CUSTOM_INFO,F_APPCODE,F_XMLCONTENT FROM T_IM_APP_MSG");
     PrintRows(conn, "SELECT * FROM T_IM_APP_MSG_RECEIVER");
+}
+
+// 两个旧接口经SQL Server连接串发送，对端是 stubs/ 中的 SqlServerStandIn
+using (SqlServerStandIn server = new SqlServerStandIn())
+{
+    Console.WriteLine("by user id (SQL Server): " + proxy.SendMessageByUserID(sender, recvList, "请审批", "OA", 3, false, true, server.ConnectionString));
+    Console.WriteLine("popup and common (SQL Server): " + proxy.SendPopUpAndCommonMessageByUserID(sender, recvList, "http://oa/flow/6", "OA", 3, false, true, server.ConnectionString, "OA.FLOW", "流程审批", "张三"));
+    foreach (SqlServerStandIn.Request request in server.Requests)
+    {
+        Console.WriteLine("SQL Server stand-in received: " + request.Statement);
+        Console.WriteLine("  @F_XMLCONTENT = " + request.Parameters["@F_XMLCONTENT"]);
+    }
 }
 
 static void PrintRows(SqliteConnection conn, string strSQL)
