@@ -104,6 +104,7 @@ namespace VALRELIO.IM.Message.Tests
             var (row2, packet2) = Message(2);
             Assert.Equal(new object[] { 1L, "FLOW-2", "OA.FLOW" }, row2.Take(3));
             Assert.Equal("0", packet2.Attribute("MST").Value);
+            Assert.Equal(3.0, Rows("SELECT ROUND(julianday(F_EXPIRETIME)-julianday(F_SENDTIME)) FROM T_IM_APP_MSG WHERE F_RECID=2").Single()[0]);
             AssertReceivers(2, packet2, "1:1002,1003", "2:1004");
 
             var (row3, packet3) = Message(3);
@@ -129,6 +130,7 @@ namespace VALRELIO.IM.Message.Tests
             var (row2, packet2) = Message(2);
             Assert.Equal(new object[] { 1L, "FLOW-2", "OA.FLOW" }, row2.Take(3));
             Assert.Equal("1", packet2.Attribute("MST").Value);
+            Assert.Equal(3.0, Rows("SELECT ROUND(julianday(F_EXPIRETIME)-julianday(F_SENDTIME)) FROM T_IM_APP_MSG WHERE F_RECID=2").Single()[0]);
             AssertReceivers(2, packet2, "1:1002,1003", "2:1004");
 
             var (row3, packet3) = Message(3);

@@ -56,6 +56,19 @@ namespace VALRELIO.IM.Message.Tests
             }
         }
 
+        // 连接池只有一个连接：每次发送后须归还，下一次发送才能取到
+        [Fact]
+        public void SqlServerSends_ReturnConnectionToPool()
+        {
+            using (SqlServerStandIn server = new SqlServerStandIn())
+            {
+                string strConn = server.ConnectionString + ";Max Pool Size=1;Connect Timeout=2";
+                Assert.Equal(SendMessageResult.IM_INVOKE_SUCCESS, m_Proxy.SendMessageByUserID(m_Sender, Receivers(), "x", "OA", 1, false, false, strConn));
+                Assert.Equal(SendMessageResult.IM_INVOKE_SUCCESS, m_Proxy.SendPopUpAndCommonMessageByUserID(m_Sender, Receivers(), "x", "OA", 1, false, false, strConn, "OA.FLOW", "", ""));
+                Assert.Equal(SendMessageResult.IM_INVOKE_SUCCESS, m_Proxy.SendMessageByUserID(m_Sender, Receivers(), "x", "OA", 1, false, false, strConn));
+            }
+        }
+
         [Fact]
         public void SendMessageByUserID_NoServer_GivesDbError()
         {

@@ -149,7 +149,7 @@ namespace VALRELIO.IM.Message
             if (strMsgContent.Length <= 0)
                 return SendMessageResult.IM_INVOKE_FAIL;
 
-            return this.DBMsgInsert(sender, recvList, strMsgContent, strCustomInfo, appInfo.strAppCode, msgSet.bOnlyToOnline);
+            return this.DBMsgInsert(sender, recvList, strMsgContent, strCustomInfo, appInfo.strAppCode, msgSet.bOnlyToOnline, msgSet.nReserveDays);
         }
 
 
@@ -249,7 +249,7 @@ namespace VALRELIO.IM.Message
             string strMsgContent = this.MakeMsgPopupPacket(sender, recvList, appInfo, msgSet, strCustomInfo, strContent);
             if (strMsgContent.Length <= 0)
                 return SendMessageResult.IM_INVOKE_FAIL;
-            return this.DBMsgInsert(sender, recvList, strMsgContent, strCustomInfo, appInfo.strAppCode, msgSet.bOnlyToOnline);
+            return this.DBMsgInsert(sender, recvList, strMsgContent, strCustomInfo, appInfo.strAppCode, msgSet.bOnlyToOnline, msgSet.nReserveDays);
         }
 
         public SendMessageResult SendPopupMessage(IM_UserUUID sender, IM_MsgRecerverList recvList, IM_AppInfo appInfo, IM_MsgSetInfo msgSet, string strCustomInfo, string strContent, bool bIsUserCode)
@@ -371,7 +371,7 @@ namespace VALRELIO.IM.Message
             try
             {
                 //db operations
-                SqlConnection sqlConn = new SqlConnection(strAdoConnString);
+                using SqlConnection sqlConn = new SqlConnection(strAdoConnString);
                 sqlConn.Open();
                 String strSQL;
                 strSQL = @"SET NOCOUNT ON;";
@@ -397,7 +397,7 @@ namespace VALRELIO.IM.Message
 
                 SqlCommand sqlComm = new SqlCommand(strSQL, sqlConn);
                 sqlComm.Parameters.AddWithValue("@F_XMLCONTENT", strMsgPacket);
-                SqlDataReader msgIDs = sqlComm.ExecuteReader();
+                using SqlDataReader msgIDs = sqlComm.ExecuteReader();
                 if (msgIDs.Read())
                 {
                     int nNextID = (int)msgIDs[0];
@@ -433,7 +433,7 @@ namespace VALRELIO.IM.Message
             try
             {
                 //db operations
-                SqlConnection sqlConn = new SqlConnection(strAdoConnString);
+                using SqlConnection sqlConn = new SqlConnection(strAdoConnString);
                 sqlConn.Open();
                 String strSQL;
                 strSQL = @"SET NOCOUNT ON;";
@@ -459,7 +459,7 @@ namespace VALRELIO.IM.Message
 
                 SqlCommand sqlComm = new SqlCommand(strSQL, sqlConn);
                 sqlComm.Parameters.AddWithValue("@F_XMLCONTENT", strMsgPacket);
-                SqlDataReader msgIDs = sqlComm.ExecuteReader();
+                using SqlDataReader msgIDs = sqlComm.ExecuteReader();
                 if (msgIDs.Read())
                 {
                     int nNextID = (int)msgIDs[0];
@@ -807,15 +807,16 @@ namespace VALRELIO.IM.Message
         /// <param name="strCustomer">特定业务信息</param>
         /// <param name="strAppCode"></param>
         /// <param name="bOnlyToOnline">是否仅发送在线</param>
+        /// <param name="nReserveDays">保留天数</param>
         /// <returns></returns>
-        public SendMessageResult DBMsgInsert(IM_UserUUID sender, IM_MsgRecerverList recvList, string strMsgPacket, string strCustomer, string strAppCode, bool bOnlyToOnline)
+        public SendMessageResult DBMsgInsert(IM_UserUUID sender, IM_MsgRecerverList recvList, string strMsgPacket, string strCustomer, string strAppCode, bool bOnlyToOnline, int nReserveDays = 1)
         {
             try
             {
                 long nNextID = SequenceGenerator.Default.GetNextSequence("VALRELIO.IM.AppMessageID");
                 Console.WriteLine(nNextID.ToString());
 
-                int nExpireTime = 1;
+                int nExpireTime = nReserveDays;
 
                 String strSQL = @"INSERT INTO T_IM_APP_MSG(F_RECID,F_SENDUSR,F_SENDPLATFORM,F_SENDTIME,F_EXPIRETIME,F_ONLINE,F_CONTENT,F_XMLContent,F_CUSTOM_INFO,F_APPCODE) VALUES(";
                 strSQL = strSQL + nNextID.ToString() + ',';
