@@ -804,24 +804,22 @@ namespace VALRELIO.IM.Message
         /// <param name="sender"></param>
         /// <param name="recvList"></param>
         /// <param name="strMsgPacket"></param>
-        /// <param name="strCustomer">特定业务信息</param>
+        /// <param name="strCustomInfo">特定业务信息</param>
         /// <param name="strAppCode"></param>
         /// <param name="bOnlyToOnline">是否仅发送在线</param>
         /// <param name="nReserveDays">保留天数</param>
         /// <returns></returns>
-        public SendMessageResult DBMsgInsert(IM_UserUUID sender, IM_MsgRecerverList recvList, string strMsgPacket, string strCustomer, string strAppCode, bool bOnlyToOnline, int nReserveDays = 1)
+        public SendMessageResult DBMsgInsert(IM_UserUUID sender, IM_MsgRecerverList recvList, string strMsgPacket, string strCustomInfo, string strAppCode, bool bOnlyToOnline, int nReserveDays = 1)
         {
             try
             {
                 long nNextID = SequenceGenerator.Default.GetNextSequence("VALRELIO.IM.AppMessageID");
                 Console.WriteLine(nNextID.ToString());
 
-                int nExpireTime = nReserveDays;
-
                 String strSQL = @"INSERT INTO T_IM_APP_MSG(F_RECID,F_SENDUSR,F_SENDPLATFORM,F_SENDTIME,F_EXPIRETIME,F_ONLINE,F_CONTENT,F_XMLContent,F_CUSTOM_INFO,F_APPCODE) VALUES(";
                 strSQL = strSQL + nNextID.ToString() + ',';
                 strSQL = strSQL + sender.nUserID.ToString() + ',' + sender.nPlatID.ToString() + ','
-                                + "{ts'"+System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'} ," + "{ts'" +System.DateTime.Now.AddDays(nExpireTime).ToString("yyyy-MM-dd HH:mm:ss") + "'} ,"
+                                + "{ts'"+System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'} ," + "{ts'" +System.DateTime.Now.AddDays(nReserveDays).ToString("yyyy-MM-dd HH:mm:ss") + "'} ,"
                                 + System.Convert.ToInt32(bOnlyToOnline).ToString() + "," + '\'' + "  '," + ":F_XMLCONTENT,"
                                 + ":F_CUSTOM_INFO," + ":F_APPCODE";
                                 strSQL = strSQL + " );";
@@ -834,7 +832,7 @@ namespace VALRELIO.IM.Message
                 }
 
                 string packetValue = strMsgPacket ?? string.Empty;
-                string customValue = strCustomer ?? string.Empty;
+                string customValue = strCustomInfo ?? string.Empty;
                 string appCodeValue = strAppCode ?? string.Empty;
                 LiteDB.ExecuteNonQuery(strSQL, p =>
                 {
