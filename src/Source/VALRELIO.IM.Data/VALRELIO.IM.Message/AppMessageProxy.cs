@@ -888,10 +888,7 @@ namespace VALRELIO.IM.Message
         public void UserCodeToUserId(ref IM_UserUUID sender, IM_MsgRecerverList recvList)
         {
             string senderCode = sender.strUserCode;
-            var arrList = recvList.Arr;
-            string sql = string.Empty;
-
-            sql = @"SELECT F_USER_ID,F_CODE FROM T_ORG_USER WHERE F_CODE=:F_CODE  ";
+            string sql = @"SELECT F_USER_ID,F_CODE FROM T_ORG_USER WHERE F_CODE=:F_CODE  ";
 
             var senderInfo = LiteDB.ExecuteAndGetInstance<UserInfo>(sql, GetInfoByReader, p =>
             {
@@ -922,7 +919,6 @@ namespace VALRELIO.IM.Message
             {
                 userCodes += (i > 0 ? "," : "") + ":F_CODE" + i;
             }
-            sql = string.Empty;
             sql = @"SELECT F_USER_ID,F_CODE FROM T_ORG_USER WHERE F_CODE IN ({0})  ";
 
             sql = string.Format(sql, userCodes);
@@ -935,7 +931,7 @@ namespace VALRELIO.IM.Message
                 }
             });
 
-            if (arrList != null)
+            if (recvList.Arr != null)
             {
                 if (users != null && users.Count > 0)
                 {
